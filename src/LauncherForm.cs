@@ -101,7 +101,7 @@ public sealed class LauncherForm : Form
 
         BuildSettingsUi();
 
-        _updatePlayButton.Text = "Update & Play";
+        _updatePlayButton.Text = "Update && Play";
         _updatePlayButton.Size = new Size(170, 44);
         _updatePlayButton.Location = new Point(32, 440);
         StylePrimaryButton(_updatePlayButton);
