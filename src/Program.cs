@@ -10,8 +10,6 @@ internal static class Program
             return HeadlessRunner.RunAsync(args).GetAwaiter().GetResult();
         }
 
-        Application.EnableVisualStyles();
-        Application.SetCompatibleTextRenderingDefault(false);
         Application.Run(new LauncherForm());
         return 0;
     }
