@@ -73,8 +73,7 @@ public sealed class PatchTests : IDisposable
     [Fact]
     public async Task DownloadThatDoesNotMatchItsHashFailsTheRunAndKeepsTheOldCopy()
     {
-        var manifest = GameFiles();
-        Serve(manifest);
+        Serve(GameFiles());
         _served["/patch/patch-test/changed.dat"] = Encoding.UTF8.GetBytes("tampered");
         File.WriteAllText(Path.Combine(_data, "changed.dat"), "old");
 
